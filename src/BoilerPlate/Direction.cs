@@ -16,5 +16,10 @@ namespace FantasyLand.BoilerPlate
 		NE = 9,
 		SW = 1,
 		SE = 3,
+		/// <summary>
+		/// Two steps right and left.
+		/// </summary>
+		Right2 = 66,
+		Left2 = 44,
 	}
 }

@@ -66,6 +66,9 @@ namespace FantasyLand.BoilerPlate {
             // This later assignment overrides the earlier false, so multisampling ends up
             // requested.
             Globals.Graphics.PreferMultiSampling = true;
+            // Before a device exists MonoGame asks for 32 samples, which no GLX visual offers; 4 is
+            // what DesktopGL itself takes as its maximum.
+            Globals.Graphics.PreparingDeviceSettings += (s, e) => e.GraphicsDeviceInformation.PresentationParameters.MultiSampleCount = 4;
 
             Window.AllowUserResizing = false;
 

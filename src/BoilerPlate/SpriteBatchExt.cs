@@ -143,7 +143,7 @@ namespace FantasyLand.BoilerPlate
 
 			if (tex != null)
 			{
-				sb.Draw(tex, null, destRect, null, null, 0F, null, color, effects, 0F);
+				sb.Draw(tex, destRect, null, color, 0F, Vector2.Zero, effects, 0F);
 			}
 		}
 

@@ -26,7 +26,9 @@ namespace FantasyLand.BoilerPlate
         /// </summary>
         public void LoadSprites(ContentManager content)
         {
-            lock (sprites)
+            // Not the sprites lock: the worker holds that while its textures wait on the game
+            // thread, so a device reset calling in here would deadlock.
+            lock (this)
             {
                 if (loading)
                     return;

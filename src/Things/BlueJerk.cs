@@ -80,9 +80,8 @@ namespace FantasyLand.Things
         {
             get
             {
-                // NextBump and ImmediateBump appear to hold true when the move is free. So this
-                // reads: blocked if the next step right is not free, or the cell two steps over is
-                // blocked.
+                // NextBump holds true while there is floor under the next step. So this reads:
+                // blocked if the next step right has no floor, or a wall stands two pixels over.
                 return !NextBump[Direction.Right] || ImmediateBump[Direction.Right2];
             }
         }
@@ -102,10 +101,10 @@ namespace FantasyLand.Things
 
             if (Health > 0)
             {
-                // If something gets under us, then stop the jerk.
-                if (!ImmediateBump[Direction.Up])
+                // If nothing is under us, then stop the jerk.
+                if (!ImmediateBump[Direction.Down])
                 {
-                    // State 2 means halted until the check on Direction.Up passes again. States 0
+                    // State 2 means halted until the check on Direction.Down passes again. States 0
                     // and 1 walk right and left. 10 to 79 is a countdown that turns the enemy at
                     // 40 and picks a direction at 80.
                     state = 2;
@@ -140,7 +139,7 @@ namespace FantasyLand.Things
                 else if (state == 2)
                 {
                     // Resume walking in the direction we are facing.
-                    if (ImmediateBump[Direction.Up])
+                    if (ImmediateBump[Direction.Down])
                     {
                         if (this.FacingDirection == Direction.Left)
                         {

@@ -382,7 +382,7 @@ namespace FantasyLand.Things
                 UpdateBumpers(level);
                 // Saves a respawn point only when fully supported, so a ledge edge is never
                 // stored.
-                if (ImmediateBump[Direction.DownLeft] && ImmediateBump[Direction.Down] && ImmediateBump[Direction.DownRight])
+                if (ImmediateBump[Direction.SW] && ImmediateBump[Direction.Down] && ImmediateBump[Direction.SE])
                 {
                     lastGoodLocation = Location;
                     lastGoodVelocity = Velocity;
