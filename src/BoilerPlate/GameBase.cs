@@ -300,6 +300,9 @@ namespace FantasyLand.BoilerPlate {
                     tP = Utils.NextLine(Globals.GameFont, tP);
                     SpriteBatchExt.DrawOutlineString(Globals.SpriteBatch, Globals.GameFont, string.Format("LPS: {0}", Lps), new Vector2(tO, tP), TextAnchor.TopRight, Color.Black, Color.White, 1, 0f);
                     tP = Utils.NextLine(Globals.GameFont, tP);
+                    if (Globals.DebugText != null) {
+                        SpriteBatchExt.DrawOutlineString(Globals.SpriteBatch, Globals.GameFont, Globals.DebugText, new Vector2(tO, tP), TextAnchor.TopRight, Color.Black, Color.White, 1, 0f);
+                    }
 
                     Globals.EndSpriteBatch();
                 }

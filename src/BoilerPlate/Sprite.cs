@@ -46,7 +46,9 @@ namespace FantasyLand.BoilerPlate
             OffsetX = offsetX;
             OffsetY = offsetY;
 
-            using (var tex = content.Load<Texture2D>(assetName))
+            // The sheet belongs to the ContentManager, which hands the same texture back on the
+            // next load, so it is not disposed here.
+            var tex = content.Load<Texture2D>(assetName);
             {
                 Color[] texData = new Color[tex.Width * tex.Height];
                 tex.GetData(texData);
