@@ -322,8 +322,10 @@ namespace FantasyLand
                 DrawBlockOfText(sb, Globals.GameFont, VirtWidth / 10, VirtHeight * 9 / 10, TextAnchor.CenterLeft, "ESC: Quit");
                 DrawBlockOfText(sb, Globals.GameFont, VirtWidth * 9 / 10, VirtHeight * 9 / 10, TextAnchor.CenterRight, "ENTER: Try again");
 
-                // The sprite batch is ended before returning, so Begin and End stay paired.
-                if (InputHandler.KeyPressed(Keys.Enter) || (GamePad.GetState(PlayerIndex.One).Buttons.Start == ButtonState.Pressed))
+                // The sprite batch is ended before returning, so Begin and End stay paired. Enter
+                // is read held, like Start: a press is seen by the first of several updates before
+                // a slow draw, never by this draw.
+                if (InputHandler.IsKeyDown(Keys.Enter) || (GamePad.GetState(PlayerIndex.One).Buttons.Start == ButtonState.Pressed))
                 {
                     Globals.EndSpriteBatch();
 

@@ -51,15 +51,11 @@ namespace FantasyLand.Tests
                 }
                 else if (stage == 1 && Globals.Player == null && Globals.SignText == "")
                 {
+                    GameRunner.SetKeys(Keys.Enter);
                     stage = 2;
                 }
-                else if (stage >= 2)
-                {
-                    // Pressed again and again, as Game1 reads the press while drawing.
-                    GameRunner.SetKeys(stage++ % 2 == 0 ? new[] { Keys.Enter } : new Keys[0]);
-                }
 
-                return stage >= 2 && Globals.Player?.IsAlive == true && Globals.SignText == "Welcome to Fantasy Land!";
+                return stage == 2 && Globals.Player?.IsAlive == true && Globals.SignText == "Welcome to Fantasy Land!";
             });
             Assert.True(run.Done);
         }

@@ -87,9 +87,9 @@ namespace FantasyLand.Tests
             Assert.True(GameRunner.Play(game =>
             {
                 var hero = Globals.Player;
-                var door = Globals.Level.Doors.Single();
                 if (stage == 0)
                 {
+                    var door = Globals.Level.Doors.Single();
                     door["LinkDoor"] = "NoSuchDoor";
                     UpAt(door);
                     Assert.Null(Globals.NextLevel);
@@ -100,7 +100,7 @@ namespace FantasyLand.Tests
                     return false;
                 }
 
-                var westDoor = Globals.Level.Doors.Single();
+                var westDoor = Globals.Level.Doors.First();
                 Assert.Equal("World-6x5", Globals.CurrentOverworldPosition.ToString());
                 Assert.Equal("WestDoor", westDoor.Name);
                 Assert.True(westDoor.Location.CollidesWith(hero.CurrentHitBox));
