@@ -23,6 +23,9 @@ namespace System.Windows.Forms
 
     public static class Application
     {
+        /// <summary>
+        /// Ends Windows Forms' message loops; the game runs none, so there is nothing to end.
+        /// </summary>
         public static void Exit()
         {
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using FantasyLand.BoilerPlate;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -44,6 +45,12 @@ namespace FantasyLand.Tests
                 AssertColor(Color.Black, At(250, 410));
                 AssertColor(Color.Yellow, At(590, 325));
                 AssertColor(Color.Black, At(610, 325));
+
+                // With RenderStatic the shape shows the noise texture's random static.
+                pb.Begin(camera, true);
+                pb.FillRectangle(100, 100, 200, 200, Color.White);
+                pb.End();
+                Assert.True(Enumerable.Range(100, 50).Select(x => At(x, 150)).Distinct().Count() > 10);
                 drawn = true;
             }).Done);
         }
