@@ -24,9 +24,7 @@ namespace FantasyLand.Stubs.Mgfxc
         private static readonly Dictionary<string, (byte Class, byte Type, byte Rows, byte Columns)> ParameterTypes = new Dictionary<string, (byte, byte, byte, byte)>
         {
             ["bool"] = (0, 1, 1, 1),
-            ["float"] = (0, 3, 1, 1),
             ["float2"] = (1, 3, 1, 2),
-            ["float3"] = (1, 3, 1, 3),
             ["float4"] = (1, 3, 1, 4),
             ["float4x4"] = (2, 3, 4, 4),
             ["texture2d"] = (3, 7, 0, 0),
