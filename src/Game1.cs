@@ -21,6 +21,8 @@ namespace FantasyLand
     {
         private Texture2D GameCover;
 
+        private bool exitRequested;
+
         private int loadingIdx;
 
         private int signTextFadeInCounter;
@@ -118,7 +120,10 @@ namespace FantasyLand
 
         protected override void PerformUpdate(GameTime gameTime)
         {
-            if (InputHandler.KeyPressed(Keys.Escape)) this.Exit();
+            // An Escape during loading waits for the sprite cache: its worker loads through this
+            // game's content and device, and needs this loop to make its textures.
+            if (InputHandler.KeyPressed(Keys.Escape)) this.exitRequested = true;
+            if (this.exitRequested && SpriteCache.Instance.Loaded) this.Exit();
 
             // Only the loading animation advances until the sprite cache is loaded.
             if (!SpriteCache.Instance.Loaded)

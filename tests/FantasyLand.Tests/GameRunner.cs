@@ -20,9 +20,9 @@ namespace FantasyLand.Tests
     {
         /// <summary>
         /// Calls step each frame once World-5x5 is up, until it returns true; Done stays false when
-        /// the game ended first or maxFrames passed.
+        /// the game ended first or maxFrames passed. Calls loading each frame while sprites load.
         /// </summary>
-        public static Driver Play(Func<Game1, bool> step, Action<Game1> draw = null, int maxFrames = 1500)
+        public static Driver Play(Func<Game1, bool> step, Action<Game1> draw = null, int maxFrames = 1500, Action<Game1> loading = null)
         {
             // SDL closed the display of any game before this, and its GL context with it; MonoGame
             // would still delete that context in this game's loop.
@@ -36,7 +36,7 @@ namespace FantasyLand.Tests
             Driver driver;
             using (var game = new Game1())
             {
-                driver = new Driver(game, step, draw, maxFrames);
+                driver = new Driver(game, step, draw, maxFrames, loading);
                 game.Components.Add(driver);
                 SetKeys();
                 game.Run();
@@ -89,16 +89,18 @@ namespace FantasyLand.Tests
         {
             private readonly Func<Game1, bool> step;
             private readonly Action<Game1> draw;
+            private readonly Action<Game1> loading;
             private int framesLeft;
 
             public bool Done;
             public int LoadingFrames;
             public ExceptionDispatchInfo Failure;
 
-            public Driver(Game1 game, Func<Game1, bool> step, Action<Game1> draw, int maxFrames) : base(game)
+            public Driver(Game1 game, Func<Game1, bool> step, Action<Game1> draw, int maxFrames, Action<Game1> loading) : base(game)
             {
                 this.step = step;
                 this.draw = draw;
+                this.loading = loading;
                 this.framesLeft = maxFrames;
             }
 
@@ -107,6 +109,7 @@ namespace FantasyLand.Tests
                 if (!SpriteCache.Instance.Loaded)
                 {
                     this.LoadingFrames++;
+                    this.loading?.Invoke((Game1)this.Game);
                 }
 
                 // The game ends only between sprite loads: a load left running would hand its

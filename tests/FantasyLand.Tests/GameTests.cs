@@ -73,6 +73,18 @@ namespace FantasyLand.Tests
         }
 
         [Fact]
+        public void EscapeWhileLoadingEndsTheGameOnceTheSpritesAreIn()
+        {
+            var frames = 0;
+            var run = GameRunner.Play(game => ++frames > 60, loading: game => GameRunner.SetKeys(Keys.Escape));
+            Assert.True(run.LoadingFrames > 1);
+            Assert.Equal(1, frames);
+
+            // The game after it still loads its sprites.
+            Assert.True(GameRunner.Play(game => SpriteCache.Instance["Taco-Jar"]?.GetFrame(0) != null).Done);
+        }
+
+        [Fact]
         public void AnExceptionEscapingTheGameReachesTheCrashReport()
         {
             var font = Path.Combine(AppContext.BaseDirectory, "Content", "GameFont.xnb");
