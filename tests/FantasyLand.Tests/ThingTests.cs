@@ -40,6 +40,12 @@ namespace FantasyLand.Tests
                 Assert.Equal(Direction.Right, hero.FacingDirection);
                 Assert.InRange(hero.CurrentHitBox.Right, 760, 768);
 
+                // Lifted beside the wall with Right still held, he slides down it to the floor.
+                hero.Location.Y -= 100;
+                GameRunner.Updates(30);
+                Assert.InRange(hero.CurrentHitBox.Right, 760, 768);
+                Assert.InRange(hero.Location.Y, floorY - 1, floorY + 1);
+
                 var camera = Globals.Camera.GetViewport();
                 Assert.True(camera.Left >= 0 && camera.Top >= 0 && camera.Bottom <= Globals.Level.PixelHeight);
 
@@ -97,7 +103,7 @@ namespace FantasyLand.Tests
                 var hero = HeroAt(200);
                 var jerk = Globals.Level.Things.OfType<BlueJerk>().Single();
 
-                // It walks right to the lava pit's ledge (x 1408), pauses and turns.
+                // It walks right to its platform's ledge (x 1088), pauses and turns.
                 var maxX = jerk.CurrentHitBox.Right;
                 for (int i = 0; i < 900 && jerk.FacingDirection == Direction.Right; i++)
                 {
@@ -105,7 +111,7 @@ namespace FantasyLand.Tests
                     maxX = System.Math.Max(maxX, jerk.CurrentHitBox.Right);
                 }
 
-                Assert.InRange(maxX, 1400, 1410);
+                Assert.InRange(maxX, 1080, 1090);
                 Assert.True(jerk.ImmediateBump[Direction.Down]);
 
                 // Then left to the wall (x 832), where it turns again.
@@ -139,7 +145,7 @@ namespace FantasyLand.Tests
             {
                 var spinner = Globals.Level.Things.OfType<Spinner>().Single();
                 var jerk = Globals.Level.Things.OfType<BlueJerk>().Single();
-                var hero = HeroAt(1650);
+                var hero = HeroAt(spinner.Location.X + 350);
                 var pivot = spinner.Location + new Vector2(32, 0);
                 jerk.Location = pivot;
                 GameRunner.Updates(1);
@@ -196,9 +202,9 @@ namespace FantasyLand.Tests
         {
             Assert.True(GameRunner.Play(game =>
             {
-                var hero = HeroAt(1330);
+                var hero = HeroAt(2162);
                 var safe = hero.Location;
-                hero.Location = new Vector2(1472, 600);
+                hero.Location = new Vector2(2304, 600);
                 GameRunner.Updates(20);
                 Assert.Equal(2, hero.Health);
                 Assert.Equal(safe, hero.Location);
@@ -206,7 +212,7 @@ namespace FantasyLand.Tests
 
                 hero.Health = 1;
                 hero.ImmuneCounter = 0;
-                hero.Location = new Vector2(1472, 600);
+                hero.Location = new Vector2(2304, 600);
                 GameRunner.Updates(30);
                 Assert.Null(Globals.Player);
                 return true;
