@@ -86,9 +86,9 @@ namespace FantasyLand
                 {
                     nextOWSpot.X--;
                     nextLevel = Level.LoadLevel($"{nextOWSpot}.tmx");
-                    // Uses the width of the current screen, since the player enters the left
+                    // Uses the width of the new screen, since the player enters the left
                     // neighbour from its right edge.
-                    nextOWSpot.PlayerPosition.X = Globals.Level.PixelWidth;
+                    nextOWSpot.PlayerPosition.X = nextLevel.PixelWidth;
                 }
                 else if (player.Location.X > Globals.Level.PixelWidth)
                 {

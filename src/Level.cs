@@ -274,10 +274,10 @@ namespace FantasyLand
                 var command = new LevelCommand(
                     commandElem.Attribute(XName.Get("name"))?.Value,
                     commandElem.Attribute(XName.Get("type")).Value,
-                    new Rectangle((int)Math.Round(Double.Parse(commandElem.Attribute(XName.Get("x")).Value)),
-                        (int)Math.Round(Double.Parse(commandElem.Attribute(XName.Get("y")).Value)),
-                        (int)Math.Round(Double.Parse(commandElem.Attribute(XName.Get("width")).Value)),
-                        (int)Math.Round(Double.Parse(commandElem.Attribute(XName.Get("height")).Value)))
+                    new Rectangle((int)Math.Round(Double.Parse(commandElem.Attribute(XName.Get("x")).Value, System.Globalization.CultureInfo.InvariantCulture)),
+                        (int)Math.Round(Double.Parse(commandElem.Attribute(XName.Get("y")).Value, System.Globalization.CultureInfo.InvariantCulture)),
+                        (int)Math.Round(Double.Parse(commandElem.Attribute(XName.Get("width")).Value, System.Globalization.CultureInfo.InvariantCulture)),
+                        (int)Math.Round(Double.Parse(commandElem.Attribute(XName.Get("height")).Value, System.Globalization.CultureInfo.InvariantCulture)))
                 );
                 foreach (var property in commandElem.Descendants("property"))
                 {

@@ -316,6 +316,8 @@ namespace FantasyLand.BoilerPlate
 
 		public void Dispose()
 		{
+			this.Noise?.Dispose();
+			this.Noise = null;
 		}
 	}
 }

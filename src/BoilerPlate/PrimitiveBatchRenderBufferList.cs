@@ -11,7 +11,7 @@ namespace FantasyLand.BoilerPlate
 
 		/// <summary>
 		/// Strip buffers are never reused, because appending to a strip would join separate shapes.
-		/// Those are sized exactly to elementCount; list types get a full BufferSize buffer.
+		/// Those are sized exactly to elementCount; list types get at least a full BufferSize buffer.
 		/// </summary>
 		public T EnsureList<T>(PrimitiveType primitiveType, EffectTechnique effectTechnique, int elementCount) 
 			where T : class, IVertexBuffer
@@ -29,9 +29,8 @@ namespace FantasyLand.BoilerPlate
 					return buffer; //the current buffer can fit more stuff...
 				}
 
-				// New list buffers always use the fixed size. A single request larger than
-				// BufferSize would overflow on Add.
-				elementCount = BufferSize;
+				// New list buffers use the fixed size, or more for a single larger request.
+				elementCount = Math.Max(elementCount, BufferSize);
 			}
 
 			// Only the two known buffer types can be created; any other T throws here.

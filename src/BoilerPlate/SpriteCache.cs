@@ -1,6 +1,6 @@
 using Microsoft.Xna.Framework.Content;
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading;
 
 namespace FantasyLand.BoilerPlate
@@ -12,7 +12,7 @@ namespace FantasyLand.BoilerPlate
     {
         public static readonly SpriteCache Instance = new SpriteCache();
 
-        private Dictionary<string, Sprite> sprites = new Dictionary<string, Sprite>(StringComparer.OrdinalIgnoreCase);
+        private ConcurrentDictionary<string, Sprite> sprites = new ConcurrentDictionary<string, Sprite>(StringComparer.OrdinalIgnoreCase);
         private volatile bool loading;
 
         public bool Loaded { get; private set; }
@@ -114,8 +114,8 @@ namespace FantasyLand.BoilerPlate
                 while (assetName.ToUpperInvariant().EndsWith(".PNG"))
                     assetName = assetName.Substring(0, assetName.Length - 4);
 
-                if (sprites.ContainsKey(assetName))
-                    return sprites[assetName];
+                if (sprites.TryGetValue(assetName, out var sprite))
+                    return sprite;
 
                 return null;
             }
@@ -136,7 +136,7 @@ namespace FantasyLand.BoilerPlate
                         foreach (var spr in sprites.Values)
                             spr?.Dispose();
 
-                        sprites = new Dictionary<string, Sprite>(StringComparer.OrdinalIgnoreCase);
+                        sprites = new ConcurrentDictionary<string, Sprite>(StringComparer.OrdinalIgnoreCase);
                         Loaded = false;
                     }
                 }

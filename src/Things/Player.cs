@@ -231,9 +231,8 @@ namespace FantasyLand.Things
 
         public Rectangle GetAttackBox()
         {
-            // Covers both idle (0) and the -1 wait for button release; -1 still yields a box below
-            // because only 0 is excluded.
-            if (punchCounter == 0) return Rectangle.Empty;
+            // Covers both idle (0) and the -1 wait for button release.
+            if (punchCounter <= 0) return Rectangle.Empty;
 
             float scale = Scale;
             Sprite firstSprite = CurrentSprites.First().Sprite;

@@ -89,6 +89,8 @@ namespace FantasyLand.Tests
                 GameRunner.Hold(Keys.X);
                 GameRunner.Updates(30);
                 Assert.DoesNotContain(jerk, Globals.Level.Things);
+                // X is still held after the punch ended, and that leaves no attack zone behind.
+                Assert.DoesNotContain(Globals.Level.DamageZones, dz => dz.Owner == hero);
                 Assert.NotEmpty(Globals.Particles);
                 Assert.True(hero.IsAlive);
                 return true;
