@@ -256,7 +256,7 @@ namespace FantasyLand
 
             sb = Globals.BeginSpriteBatch(RenderSpace.Screen);
 
-            var hbluescreen = SpriteCache.Instance["PlatformerArt-Redux"];
+            var tileSprite = SpriteCache.Instance["PlatformerArt-Redux"];
             var hx = 16;
             var hy = 16;
 
@@ -295,7 +295,7 @@ namespace FantasyLand
                         hIdx = 53; // Empty heart
                     }
 
-                    sb.DrawSprite(hbluescreen, hIdx, hx, hy, 0.5f, SpriteEffects.None, Color.White);
+                    sb.DrawSprite(tileSprite, hIdx, hx, hy, 0.5f, SpriteEffects.None, Color.White);
                     hx += 40;
                 }
             }

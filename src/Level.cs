@@ -158,12 +158,12 @@ namespace FantasyLand
             // them from the stored spawn points.
             this.Things.Clear();
 
-            var pplStart = FindPlayerStart();
+            var playerStart = FindPlayerStart();
             // A start tile cannot land at (0,0), because spawn points sit at tile centres (+32).
             // So Zero can only mean none was found.
-            if (pplStart != Vector2.Zero)
+            if (playerStart != Vector2.Zero)
             {
-                Things.Add(new Player() { Location = pplStart });
+                Things.Add(new Player() { Location = playerStart });
             }
 
             foreach (var tp in EntitySpawnPoints)
@@ -495,11 +495,11 @@ namespace FantasyLand
                 Globals.EndSpriteBatch();
             }
 
-            var pplayer = this.Player;
-            if (pplayer != null && pplayer.IsAlive)
+            var player = this.Player;
+            if (player != null && player.IsAlive)
             {
                 var sb = Globals.BeginSpriteBatch(RenderSpace.CameraLevel);
-                pplayer.Draw(sb, layer);
+                player.Draw(sb, layer);
                 Globals.EndSpriteBatch();
             }
         }

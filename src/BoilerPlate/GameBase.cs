@@ -117,18 +117,18 @@ namespace FantasyLand.BoilerPlate {
 
                 try {
                     if (!Globals.Graphics.IsFullScreen) {
-                        var form = Screen.FromHandle(Window.Handle);
-                        var maxdiv = (int)Math.Round(form.Bounds.Width * 0.80f);
-                        var maxdiv2 = (int)Math.Round(form.Bounds.Height * 0.80f);
+                        var screen = Screen.FromHandle(Window.Handle);
+                        var maxWidth = (int)Math.Round(screen.Bounds.Width * 0.80f);
+                        var maxHeight = (int)Math.Round(screen.Bounds.Height * 0.80f);
 
                         // Width is fitted first, then height; the height step recomputes width, so
                         // both limits hold afterwards.
-                        if (w > maxdiv) {
-                            w = maxdiv;
+                        if (w > maxWidth) {
+                            w = maxWidth;
                             h = (int)Math.Round((float)VirtHeight / (float)VirtWidth * w);
                         }
-                        if (h > maxdiv2) {
-                            h = maxdiv2;
+                        if (h > maxHeight) {
+                            h = maxHeight;
                             w = (int)Math.Round((float)VirtWidth / (float)VirtHeight * h);
                         }
                     }
@@ -192,10 +192,10 @@ namespace FantasyLand.BoilerPlate {
         public void SetFullScreen() {
             if (!Globals.Graphics.IsFullScreen) {
                 // Full screen uses the native size of the screen the window is on.
-                var form = Screen.FromHandle(Window.Handle);
+                var screen = Screen.FromHandle(Window.Handle);
 
-                Globals.Graphics.PreferredBackBufferWidth = form.Bounds.Width;
-                Globals.Graphics.PreferredBackBufferHeight = form.Bounds.Height;
+                Globals.Graphics.PreferredBackBufferWidth = screen.Bounds.Width;
+                Globals.Graphics.PreferredBackBufferHeight = screen.Bounds.Height;
                 Globals.Graphics.IsFullScreen = true;
                 Globals.Graphics.ApplyChanges();
             }

@@ -18,7 +18,7 @@ namespace FantasyLand.Things
         public bool __validJar = false;
         private bool isSolid = true;
         public bool Smashed = false;
-        public int powerText = 0;
+        public int powerTextNumber = 0;
         
         public override bool IsAlive
         {
@@ -170,8 +170,8 @@ namespace FantasyLand.Things
                     // After smashing, each time the current sign expires the next text is shown:
                     // PowerText1, PowerText2, and so on. Once a key is missing the counter keeps
                     // rising and nothing more shows.
-                    this.powerText += 1;
-                    string powerText = this.Command[$"PowerText{this.powerText}"];
+                    this.powerTextNumber += 1;
+                    string powerText = this.Command[$"PowerText{this.powerTextNumber}"];
                     if (!string.IsNullOrEmpty(powerText))
                     {
                         // display the power up text.
