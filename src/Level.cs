@@ -80,7 +80,7 @@ namespace FantasyLand
                         this.Things.RemoveAt(iIter);
                     }
                 }
-                if ((object)value != null)
+                if (value != null)
                 {
                     this.Things.Add(value);
                 }
@@ -344,7 +344,7 @@ namespace FantasyLand
             foreach (var thing in this.Things.Where(t => t.IsSolid && t.IsAlive))
             {
                 // Skips the owner so a thing does not collide with its own hit box.
-                if ((object)owner == (object)thing)
+                if (owner == thing)
                 {
                     continue;
                 }

@@ -72,8 +72,8 @@ namespace FantasyLand.BoilerPlate {
                 Projection = Matrix.CreateOrthographic(VirtualWidth, VirtualHeight, 100, -100);
 
                 SpriteBatchScaleMatrix = Matrix.CreateScale(
-                    (float)BackBufferWidth / (float)VirtualWidth,
-                    (float)BackBufferHeight / (float)VirtualHeight,
+                    (float)BackBufferWidth / VirtualWidth,
+                    (float)BackBufferHeight / VirtualHeight,
                     1f);
                 // Moves the origin to the virtual centre, so sprite coordinates relative to the
                 // camera centre land mid-screen.

@@ -125,11 +125,11 @@ namespace FantasyLand.BoilerPlate {
                         // both limits hold afterwards.
                         if (w > maxWidth) {
                             w = maxWidth;
-                            h = (int)Math.Round((float)VirtHeight / (float)VirtWidth * w);
+                            h = (int)Math.Round((float)VirtHeight / VirtWidth * w);
                         }
                         if (h > maxHeight) {
                             h = maxHeight;
-                            w = (int)Math.Round((float)VirtWidth / (float)VirtHeight * h);
+                            w = (int)Math.Round((float)VirtWidth / VirtHeight * h);
                         }
                     }
                 }

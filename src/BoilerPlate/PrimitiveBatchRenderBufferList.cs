@@ -49,7 +49,7 @@ namespace FantasyLand.BoilerPlate
 
 			this.Add(buffer);
 
-			return (T)buffer;
+			return buffer;
 		}
 
 		public BasicPrimitiveBatchRenderBuffer EnsureBasicList(PrimitiveType primitiveType, EffectTechnique effectTechnique, int elementCount)

@@ -429,9 +429,8 @@ namespace FantasyLand.Things
         public virtual IEnumerable<Particle> GetSplat()
         {
             List<Particle> particles = new List<Particle>();
-            foreach (Drawable drawable in CurrentSprites)
+            foreach (Drawable d in CurrentSprites)
             {
-                Drawable d = drawable;
                 int sx = (int)Math.Round(Location.X + d.Offset.X);
                 int sy = (int)Math.Round(Location.Y + d.Offset.Y);
                 particles.AddRange(
@@ -449,9 +448,8 @@ namespace FantasyLand.Things
 
         private void Draw(SpriteBatch sb, Color color, Layer layer)
         {
-            foreach (Drawable drawable in CurrentSprites)
+            foreach (Drawable d in CurrentSprites)
             {
-                Drawable d = drawable;
                 // Drawn only at layers at or above the requested one.
                 if (d.DrawLayer < layer) continue;
                 int sx = (int)Math.Round(Location.X + d.Offset.X);
@@ -469,8 +467,7 @@ namespace FantasyLand.Things
                 if (ImmuneCounter >= StopBlinkingAtImmunity)
                 {
                     // Pulses toward HurtColor every 15 frames.
-                    double temp = Math.Sin(((ImmuneCounter) % 15) * (Math.PI / 15));
-                    drawColor = Utils.Lerp(DrawColor, HurtColor, (float)temp);
+                    drawColor = Utils.Lerp(DrawColor, HurtColor, (float)Math.Sin(((ImmuneCounter) % 15) * (Math.PI / 15)));
                 }
 
                 Draw(sb, drawColor, layer);
