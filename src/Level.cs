@@ -311,7 +311,7 @@ namespace FantasyLand
                 {
                     foreach (var tile in this.TileMaps[layer].GetTilesInArea(rect))
                     {
-                        if (tile.Index != 23)
+                        if (tile.Index != TileMap.Lava)
                         {
                             continue;
                         }

@@ -149,10 +149,10 @@ namespace FantasyLand.BoilerPlate
 		{
 			// Tiles are 64 pixels; the extra column and row on the left and top widen the scan by
 			// one tile. Left 130 gives floor(2.03)-1 = 1.
-			int left = (int)System.Math.Floor(rect.Left / 64f) - 1;
-			int top = (int)System.Math.Floor(rect.Top / 64f) - 1;
-			int right = (int)System.Math.Ceiling(rect.Right / 64f);
-			int bottom = (int)System.Math.Ceiling(rect.Bottom / 64f);
+			int left = (int)System.Math.Floor(rect.Left / Level.fTileSize) - 1;
+			int top = (int)System.Math.Floor(rect.Top / Level.fTileSize) - 1;
+			int right = (int)System.Math.Ceiling(rect.Right / Level.fTileSize);
+			int bottom = (int)System.Math.Ceiling(rect.Bottom / Level.fTileSize);
 			for (int x = left; x <= right; ++x)
 			{
 				for (int y = top; y <= bottom; ++y)
@@ -165,7 +165,7 @@ namespace FantasyLand.BoilerPlate
 							X = x,
 							Y = y,
 							Index = tile,
-							Location = new Rectangle(x * 64, y * 64, 64, 64),
+							Location = new Rectangle(x * Level.iTileSize, y * Level.iTileSize, Level.iTileSize, Level.iTileSize),
 						};
 					}
 				}

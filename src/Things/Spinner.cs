@@ -46,8 +46,8 @@ namespace FantasyLand.Things
                 for (int i = 0; i < beamLength; i++)
                 {
                     // Tiles are 64 pixels apart along the beam, starting at the pivot.
-                    double dx = cos * (i * 64);
-                    double dy = sin * (i * 64);
+                    double dx = cos * (i * Level.iTileSize);
+                    double dy = sin * (i * Level.iTileSize);
                     yield return new Drawable()
                     {
                         DrawLayer = Layer.Foreground,

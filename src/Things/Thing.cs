@@ -260,7 +260,7 @@ namespace FantasyLand.Things
         public virtual void DoLavaSplash(Level level, Rectangle lavaRect)
         {
             List<Particle> particles = SpriteBatchExt.GetParticles(128, SpriteCache.Instance["PlatformerArt-Redux"],
-                23, lavaRect.Left, lavaRect.Top,
+                TileMap.Lava, lavaRect.Left, lavaRect.Top,
                 Color.DarkSalmon, Color.Red, Color.LightSalmon, Color.Salmon, Color.White).ToList();
             foreach (Particle p in particles)
             {
