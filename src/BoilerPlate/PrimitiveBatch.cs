@@ -250,7 +250,7 @@ namespace FantasyLand.BoilerPlate
 		public void FillEllipse(double x, double y, double xr, double yr, Color color)
 		{
 			// A quad whose texture coordinates run from -1 to 1; the FillCircle technique
-			// presumably discards pixels outside the unit circle, giving an ellipse of any aspect
+			// discards pixels outside the unit circle, giving an ellipse of any aspect
 			// ratio.
 			var bList = this.BufferList.EnsureExtendedList(PrimitiveType.TriangleList, EffectTechnique.FillCircle, 6);
 
